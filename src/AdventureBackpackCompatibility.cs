@@ -72,7 +72,7 @@ namespace AdventureBackpackCompatibility
                 ready = true;
                 Logger.LogInfo("ACTIVE: reviewed AdventureBackpacks 2.2.9 / RunicStorage 2.3.0 native adapters. Portal eligibility waits for server policy.");
             }
-            catch (Exception error) { harmony?.UnpatchSelf(); Logger.LogError("INACTIVE: compatibility contracts failed; original mod behavior retained. " + error); }
+            catch (Exception error) { harmony?.UnpatchAll(harmony.Id); Logger.LogError("INACTIVE: compatibility contracts failed; original mod behavior retained. " + error); }
             // Crafting integration is attempted only after the core adapters are active. A failure
             // here only logs a warning and leaves the portal and stacking adapters running.
             if (ready && BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("chazman.RunicCrafting", out var rc))
@@ -230,7 +230,7 @@ namespace AdventureBackpackCompatibility
             // to original behavior.
             ready = false;
             removeBuilding?.Invoke();
-            harmony?.UnpatchSelf(); if (instance == this) instance = null;
+            harmony?.UnpatchAll(harmony.Id); if (instance == this) instance = null;
         }
     }
     public static class PortalPolicyApi

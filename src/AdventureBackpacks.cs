@@ -13,7 +13,6 @@ using BepInEx.Bootstrap;
 using Vapok.Common.Managers;
 using RunicCrafting.Domain;
 using UnityEngine;
-using Inventory = Inventory;
 
 namespace AdventureBackpackCompatibility
 {
@@ -202,12 +201,12 @@ namespace AdventureBackpackCompatibility
                     harmony.Patch(method, prefix: new HarmonyMethod(typeof(BuildingAdapter), "BeginNativeScope") { priority = Priority.First },
                         finalizer: new HarmonyMethod(typeof(BuildingAdapter), "EndNativeScope") { priority = Priority.Last });
                 }
-                return () => { nativeScope.Reset(); harmony.UnpatchSelf(); };
+                return () => { nativeScope.Reset(); harmony.UnpatchAll(harmony.Id); };
             }
             catch
             {
                 nativeScope.Reset();
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(harmony.Id);
                 throw;
             }
         }
