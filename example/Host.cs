@@ -11,7 +11,8 @@ using UnityEngine;
 public static class Host
 {
     /// <summary>The stand-in plugins installed beside this one.</summary>
-    public static readonly Type[] StandIns = { typeof(AdventureBackpacks.AdventureBackpacksPlugin), typeof(RunicCrafting.RunicCraftingPlugin) };
+    public static readonly Type[] StandIns = { typeof(AdventureBackpacks.AdventureBackpacksPlugin), typeof(RunicCrafting.RunicCraftingPlugin),
+        typeof(ServersideQoL.ServersideQoLPlugin), typeof(ServersideQoL.PortalProgression.PortalProgressionPlugin) };
 
     /// <summary>Loads the installed plugins in order, the plugin last, each on its own game object.</summary>
     public static Plugin Start(params Type[] installed)

@@ -15,7 +15,7 @@ public sealed class StartTests : System.IDisposable
         Assert.Contains("Unreviewed dependency binary: AdventureBackpacks", World.Log.ToString());
         foreach (var key in new[] { "Backpack portal progression", "Quick stack equipped backpack", "Build from equipped backpack", "Lock server settings" })
             Assert.True(plugin.Config.TryGetEntry(new ConfigDefinition("General", key), out ConfigEntry<bool> _), key);
-        Assert.Null(Harmony.GetPatchInfo(AccessTools.Method(typeof(Inventory), "IsTeleportable")));
+        Assert.False(World.Patched(AccessTools.Method(typeof(Inventory), "IsTeleportable")));
         World.Stop();
 
         World.Start(typeof(RunicCrafting.RunicCraftingPlugin));
