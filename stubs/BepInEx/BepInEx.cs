@@ -56,12 +56,12 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        readonly string sourceName;
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
         public void LogInfo(object data) { Log("Info", data); }
         public void LogWarning(object data) { Log("Warning", data); }
         public void LogError(object data) { Log("Error", data); }
-        void Log(string level, object data) { Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data); }
+        void Log(string level, object data) { Console.WriteLine("[" + level.PadRight(7) + ":" + sourceName + "] " + data); }
     }
 }
 

@@ -10,17 +10,16 @@ using RunicCrafting.Domain;
 namespace RunicCrafting.Integration
 {
     /// <summary>The items of the listed resources in one inventory. Each guard must hold: canRead for
-    /// Snapshot, canTake for TryTake, canRestore for a token's Restore.</summary>
+    /// Snapshot, canTake for TryTake, canRestore for a token's Restore. Kind and distance rank
+    /// sources in the mod's own crafting, which the stand-in does not run.</summary>
     public sealed class ValheimMaterialSource : IMutableMaterialSource
     {
         readonly Inventory inventory;
-        readonly MaterialSourceKind kind;
-        readonly float distance;
         readonly string[] resources;
         readonly Func<bool> canRead, canTake, canRestore;
         internal ValheimMaterialSource(string sourceId, Inventory inventory, MaterialSourceKind kind, float distance, IEnumerable<string> resources, Func<bool> canRead, Func<bool> canTake, Func<bool> canRestore)
         {
-            SourceId = sourceId; this.inventory = inventory; this.kind = kind; this.distance = distance; this.resources = resources.Distinct().ToArray();
+            SourceId = sourceId; this.inventory = inventory; this.resources = resources.Distinct().ToArray();
             this.canRead = canRead; this.canTake = canTake; this.canRestore = canRestore;
         }
         public string SourceId { get; }
@@ -29,7 +28,7 @@ namespace RunicCrafting.Integration
         {
             var quantities = new Dictionary<string, int>();
             if (canRead()) foreach (var resource in resources) quantities[resource] = ValheimReflection.CountRequirementItems(inventory, resource);
-            return new MaterialSourceSnapshot(kind, distance, quantities);
+            return new MaterialSourceSnapshot(quantities);
         }
         public bool TryTake(string resourceId, int quantity, out IMaterialRestoreToken restoreToken)
         {

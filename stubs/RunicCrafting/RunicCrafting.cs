@@ -29,10 +29,8 @@ namespace RunicCrafting.Domain
     /// <summary>What a source holds, by resource.</summary>
     public sealed class MaterialSourceSnapshot
     {
-        public MaterialSourceKind Kind { get; }
-        public float Distance { get; }
         public IReadOnlyDictionary<string, int> Quantities { get; }
-        public MaterialSourceSnapshot(MaterialSourceKind kind, float distance, IReadOnlyDictionary<string, int> quantities) { Kind = kind; Distance = distance; Quantities = quantities; }
+        public MaterialSourceSnapshot(IReadOnlyDictionary<string, int> quantities) { Quantities = quantities; }
     }
 
     public sealed class MaterialRequirement
