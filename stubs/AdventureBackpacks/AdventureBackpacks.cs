@@ -2,6 +2,7 @@
 // the equipped backpack, crafting from it, and the API that other mods call. A backpack is an item
 // with a BackpackComponent kept for it; Save stores the bag's contents on the item.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using AdventureBackpacks.Components;
 using BepInEx;
@@ -67,9 +68,7 @@ namespace AdventureBackpacks.Extensions
         /// <summary>The backpack of the first equipped backpack item in the player's inventory.</summary>
         public static BackpackComponent GetEquippedBackpack(this Player player)
         {
-            foreach (var item in player.GetInventory().GetAllItems())
-                if (player.IsItemEquiped(item) && API.ABAPI.IsBackpack(item)) return item.Data().Get<BackpackComponent>("");
-            return null;
+            return player.GetInventory().GetAllItems().Where(player.IsItemEquiped).Select(API.ABAPI.Backpack).FirstOrDefault(bag => bag != null);
         }
     }
 }
@@ -79,8 +78,9 @@ namespace AdventureBackpacks.API
     public static class ABAPI
     {
         static readonly HashSet<string> suppressors = new HashSet<string>();
-        public static bool IsBackpack(ItemDrop.ItemData item) { return item != null && item.Data().Get<BackpackComponent>("") != null; }
-        public static Inventory GetBackpackInventory(ItemDrop.ItemData item) { return IsBackpack(item) ? item.Data().Get<BackpackComponent>("").GetInventory() : null; }
+        internal static BackpackComponent Backpack(ItemDrop.ItemData item) { return item?.Data().Get<BackpackComponent>(""); }
+        public static bool IsBackpack(ItemDrop.ItemData item) { return Backpack(item) != null; }
+        public static Inventory GetBackpackInventory(ItemDrop.ItemData item) { return Backpack(item)?.GetInventory(); }
         public static Inventory GetEquippedBackpackInventory(Player player) { return Extensions.PlayerExtensions.GetEquippedBackpack(player)?.GetInventory(); }
         public static bool IsCraftFromBackpackEnabled() { return Features.CraftFromBackpack.Enabled != null && Features.CraftFromBackpack.Enabled.Value; }
         /// <summary>While any mod suppresses it, the mod's own crafting from the backpack (its game
