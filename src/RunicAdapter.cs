@@ -251,7 +251,8 @@ namespace AdventureBackpackCompatibility
                 // The recovery record captures, per endpoint, the state before the transfer and
                 // the state at the moment of blocking, in bag, destination, player order matching
                 // the inventories array.
-                recoveryRecord = () => string.Join("\n", inventories.Select((inv, n) => new[] {"bag","destination","player"}[n] + "\nbefore\n" + checkpoint0[n] + "\ncurrent\n" + Serialized(inv)));
+                string record = string.Join("\n", inventories.Select((inv, n) => new[] {"bag","destination","player"}[n] + "\nbefore\n" + checkpoint0[n] + "\ncurrent\n" + Serialized(inv)));
+                recoveryRecord = () => record;
                 foreach (Inventory inv in inventories) Call(this.block, null, inv);
             };
             Action<string[]> rollback = current => {
