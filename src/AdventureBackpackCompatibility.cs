@@ -123,7 +123,7 @@ namespace AdventureBackpackCompatibility
                     var config = AccessTools.Property(portalConfigType, "Instance").GetValue(null, null);
                     // Both the PortalProgression rule set and the ServersideQoL master switch must
                     // be enabled. Otherwise the published list is empty.
-                    bool enabled = config != null && (bool)((ConfigEntry<bool>)AccessTools.Property(portalConfigType, "Enabled").GetValue(config, null)).Value &&
+                    bool enabled = config != null && ((ConfigEntry<bool>)AccessTools.Property(portalConfigType, "Enabled").GetValue(config, null)).Value &&
                         BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("ArgusMagnus.ServersideQoL", out var master) && master.Instance.Config.TryGetEntry<bool>(new ConfigDefinition("General", "Enabled"), out var masterEnabled) && masterEnabled.Value;
                     if (enabled)
                     {
@@ -177,11 +177,11 @@ namespace AdventureBackpackCompatibility
         {
             // Only the local, owned player is considered. The main inventory never counts as a
             // bag, so its own items keep the normal restriction.
-            var player = Player.m_localPlayer; if (!player || !(player as Character).IsOwner() || inventory == null || inventory == (player as Humanoid).GetInventory()) return false;
+            var player = Player.m_localPlayer; if (!player || !player.IsOwner() || inventory == null || inventory == player.GetInventory()) return false;
             if (AdventureBackpacks.API.ABAPI.GetEquippedBackpackInventory(player) == inventory) return true;
             // The equipped bag is checked first. Scanning other carried bags stops at 128 items
             // and treats a larger inventory as not a bag.
-            var items = (player as Humanoid).GetInventory().GetAllItems(); if (items.Count > 128) return false;
+            var items = player.GetInventory().GetAllItems(); if (items.Count > 128) return false;
             foreach (var item in items) if (AdventureBackpacks.API.ABAPI.IsBackpack(item) && AdventureBackpacks.API.ABAPI.GetBackpackInventory(item) == inventory) return true;
             return false;
         }
@@ -202,7 +202,7 @@ namespace AdventureBackpackCompatibility
                 int moved = c.storage.Stack(__instance);
                 if (moved > 0)
                 {
-                    ((Character)Player.m_localPlayer).Message(MessageHud.MessageType.TopLeft, "Backpack: stashed " + moved + " item(s).", 0, null);
+                    Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, "Backpack: stashed " + moved + " item(s).", 0, null);
                     c.Logger.LogInfo("Backpack quick-stack committed: moved=" + moved + "; bag persistence verified.");
                 }
             }
@@ -220,7 +220,7 @@ namespace AdventureBackpackCompatibility
                 }
                 catch (Exception recoveryError) { c.Logger.LogError("Could not write recovery evidence: " + recoveryError); }
                 c.Logger.LogError("Backpack quick-stack stopped for this session after a transfer error; no automatic retry. " + error);
-                if (Player.m_localPlayer) ((Character)Player.m_localPlayer).Message(MessageHud.MessageType.Center, "Backpack stacking stopped. Check the log before trying again.", 0, null);
+                if (Player.m_localPlayer) Player.m_localPlayer.Message(MessageHud.MessageType.Center, "Backpack stacking stopped. Check the log before trying again.", 0, null);
             }
             finally { c.busy = false; }
         }

@@ -111,7 +111,7 @@ namespace AdventureBackpackCompatibility
         }
         private void VerifyDestination(Destination target, string expected)
         {
-            if (!TryAcquire(target.Chest, out Inventory current) || (object)current != target.Inventory || Serialized(current) != expected)
+            if (!TryAcquire(target.Chest, out Inventory current) || current != target.Inventory || Serialized(current) != expected)
                 throw new InvalidOperationException("Destination persistence or ownership could not be verified.");
         }
         private int Move(Player player, object lease, BackpackComponent bag, Inventory source, Destination target, ItemDrop.ItemData item, int rank)
