@@ -280,10 +280,9 @@ namespace AdventureBackpackCompatibility
                     (Func<bool>)(() => { AdventureBackpacks.Components.BackpackComponent b; Inventory i; return CurrentBag(player, out b, out i) && b == bag && i == inventory && (!requireWritable || (bool)eligible.Invoke(nativePlayer, null)); }),
                     (Func<bool>)(() => { AdventureBackpacks.Components.BackpackComponent b; Inventory i; return CurrentBag(player, out b, out i) && b == bag && i == inventory && (!requireWritable || (bool)eligible.Invoke(nativePlayer, null)); }),
                     (Func<bool>)(() => { AdventureBackpacks.Components.BackpackComponent b; Inventory i; return CurrentBag(player, out b, out i) && b == bag && i == inventory && (!requireWritable || (bool)eligible.Invoke(nativePlayer, null)); }) });
-                IMutableMaterialSource source;
                 // Previews get a wrapper whose TryTake always fails, so UI queries can read counts
                 // but never consume from the backpack.
-                source = requireWritable ? (IMutableMaterialSource)new PersistedMaterialSource(raw, () => Persist(bag, inventory), Plugin.BuildingFailed) : new PreviewSource(raw);
+                IMutableMaterialSource source = requireWritable ? (IMutableMaterialSource)new PersistedMaterialSource(raw, () => Persist(bag, inventory), Plugin.BuildingFailed) : new PreviewSource(raw);
                 watch.Invoke(null, new object[] { inventory });
                 // A new array replaces __result rather than changing the resolver's returned list.
                 __result = __result.Concat(new[] { source }).ToArray();

@@ -34,9 +34,8 @@ namespace AdventureBackpackCompatibility
         internal RunicAdapter(Assembly assembly)
         {
             bagAccess = new BackpackAccess(typeof(BackpackComponent).Assembly);
-            FieldInfo field = typeof(ABAPI).Assembly.GetType("AdventureBackpacks.Patches.InventoryGuiPatches", true)
-                .GetField("BackpackIsOpen", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-            backpackOpen = field ?? throw new MissingFieldException("Backpack UI state unavailable.");
+            backpackOpen = typeof(ABAPI).Assembly.GetType("AdventureBackpacks.Patches.InventoryGuiPatches", true)
+                .GetField("BackpackIsOpen", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static) ?? throw new MissingFieldException("Backpack UI state unavailable.");
             Type type(string name)
             {
                 return assembly.GetType(name, true);
@@ -219,9 +218,8 @@ namespace AdventureBackpackCompatibility
             var carried = player.GetInventory();
             var inventories = new[] { source, target.Inventory, carried };
             Func<Inventory, object> snap = i => snapshot.Invoke(new object[] { i });
-            Func<object, Inventory> shad = s => (Inventory)Call(shadow, s);
             var before = inventories.Select(snap).ToArray();
-            Inventory[] shadows = before.Select(shad).ToArray();
+            Inventory[] shadows = before.Select(s => (Inventory)Call(shadow, s)).ToArray();
             Func<string[]> serializeShadows = () => shadows.Select(Serialized).ToArray();
             string[] checkpoint0 = serializeShadows();
             Func<bool> authority = (Func<bool>)Call(captureAuthority, null, target.Chest);
