@@ -59,9 +59,9 @@ namespace AdventureBackpackCompatibility
                 // Both hard dependencies are verified before anything is patched. If either
                 // throws, nothing below runs and ready stays false.
                 Verify(BepInEx.Bootstrap.Chainloader.PluginInfos["vapok.mods.adventurebackpacks"].Instance.GetType().Assembly, BackpackHash);
-                var s = BepInEx.Bootstrap.Chainloader.PluginInfos["chazman.RunicStorage"].Instance.GetType().Assembly;
-                Verify(s, StorageHash);
-                storage = new RunicAdapter(s);
+                var storageAssembly = BepInEx.Bootstrap.Chainloader.PluginInfos["chazman.RunicStorage"].Instance.GetType().Assembly;
+                Verify(storageAssembly, StorageHash);
+                storage = new RunicAdapter(storageAssembly);
                 harmony = new Harmony(Id);
                 // The transpiler throws unless it finds exactly one field pair, so a changed game
                 // method stops activation instead of being patched blindly.

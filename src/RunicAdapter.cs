@@ -234,8 +234,8 @@ namespace AdventureBackpackCompatibility
             ItemDrop.ItemData shadowItem = shadows[0].GetItemAt(position.x, position.y);
             // The dry run moves the whole stack between shadows; its result fixes the amount the
             // real commit must then reproduce exactly.
-            var move = new object[] { shadows[0], shadows[1], shadowItem, item.m_stack, null, null, lease, null, target.Chest };
-            int amount = (int)Call(this.move, null, move);
+            var dryRun = new object[] { shadows[0], shadows[1], shadowItem, item.m_stack, null, null, lease, null, target.Chest };
+            int amount = (int)Call(move, null, dryRun);
             // A zero-amount dry run must leave the shadows byte-identical to checkpoint0; any
             // drift means the move routine mutated state without reporting it, so Match throws
             // rather than silently returning.
@@ -245,13 +245,13 @@ namespace AdventureBackpackCompatibility
             // model the post-move persistence.
             bagEndpoint.UpdateShadowParent(shadows[2], shadows[0], Serialized(shadows[0]));
             string[] checkpoint1 = serializeShadows();
-            Action block = () => {
+            Action quarantine = () => {
                 // The recovery record captures, per endpoint, the state before the transfer and
                 // the state at the moment of blocking, in bag, destination, player order matching
                 // the inventories array.
                 string record = string.Join("\n", inventories.Select((inv, n) => new[] {"bag","destination","player"}[n] + "\nbefore\n" + checkpoint0[n] + "\ncurrent\n" + Serialized(inv)));
                 recoveryRecord = () => record;
-                foreach (Inventory inv in inventories) Call(this.block, null, inv);
+                foreach (Inventory inv in inventories) Call(block, null, inv);
             };
             Action<string[]> rollback = current => {
                 CheckedTransfer.Match(validateCurrentState(), current);
@@ -289,11 +289,11 @@ namespace AdventureBackpackCompatibility
                 var apply = new object[] { source, target.Inventory, item, amount, null, player, lease, null, target.Chest };
                 // Any amount other than the dry-run amount means live state diverged from the
                 // shadows, which the checked transfer then rolls back or blocks.
-                if ((int)Call(this.move, null, apply) != amount) throw new InvalidOperationException("Backpack stack transfer was incomplete.");
+                if ((int)Call(move, null, apply) != amount) throw new InvalidOperationException("Backpack stack transfer was incomplete.");
                 bagEndpoint.Persist(Serialized(source));
             };
             Action verify = () => VerifyDestination(target, checkpoint1[1]);
-            CheckedTransfer.Run(new[] { commit }, new[] { checkpoint0, checkpoint1 }, validateCurrentState, verify, rollback, block);
+            CheckedTransfer.Run(new[] { commit }, new[] { checkpoint0, checkpoint1 }, validateCurrentState, verify, rollback, quarantine);
             return amount;
         }
 
