@@ -181,7 +181,7 @@ namespace AdventureBackpackCompatibility
             if (AdventureBackpacks.API.ABAPI.GetEquippedBackpackInventory(player) == inventory) return true;
             // The equipped bag is checked first. Scanning other carried bags stops at 128 items
             // and treats a larger inventory as not a bag.
-            var items = player.GetInventory().GetAllItems(); if (items.Count > 128) return false;
+            var items = player.GetInventory().GetAllItems(); if (items.Count > Rules.MaximumStacks) return false;
             foreach (var item in items) if (AdventureBackpacks.API.ABAPI.IsBackpack(item) && AdventureBackpacks.API.ABAPI.GetBackpackInventory(item) == inventory) return true;
             return false;
         }

@@ -238,7 +238,7 @@ namespace AdventureBackpackCompatibility
             // The bag item must still sit in the player's main inventory, and the backpack may
             // hold at most 128 items. Otherwise the player counts as having no usable bag.
             return bag != null && bag.IsAlive && !bag.IsLoadingInventory && !bag.IsEmptyingBackpack && bag.GetInventory() == inventory &&
-                inventory != player.GetInventory() && player.GetInventory().GetAllItems().Contains(bag.Item) && inventory.GetAllItems().Count <= 128;
+                inventory != player.GetInventory() && player.GetInventory().GetAllItems().Contains(bag.Item) && inventory.GetAllItems().Count <= Rules.MaximumStacks;
         }
 
         sealed class PreviewSource : IMutableMaterialSource

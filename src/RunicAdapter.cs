@@ -149,7 +149,7 @@ namespace AdventureBackpackCompatibility
                 List<ItemDrop.ItemData> items = source.GetAllItems().OrderBy(x => x.m_gridPos.y).ThenBy(x => x.m_gridPos.x).ToList();
                 // An empty bag has nothing to do; more than 128 items is refused outright so the
                 // per-item work stays bounded.
-                if (items.Count == 0 || items.Count > 128) return 0;
+                if (items.Count == 0 || items.Count > Rules.MaximumStacks) return 0;
                 object[] captureValues = new object[] { items, null, null, true };
                 if (!(bool)Call(protection, null, captureValues))
                     throw new InvalidOperationException("Backpack item protection unavailable: " + captureValues[2]);
